@@ -15,7 +15,9 @@ namespace AutomationMachine.Data
     /// </summary>
     public static class Registry
     {
-        internal const string SettingsKey = @"HKEY_LOCAL_MACHINE\Software\Automation Machine";
+        internal const string SettingsKey = @"Software\Automation Machine";
+
+        internal const string SettingsPath = @"HKEY_LOCAL_MACHINE\" + SettingsKey;
 
         public static string GetAMEnvironment() => GetSetting("Environment");
 
@@ -26,7 +28,7 @@ namespace AutomationMachine.Data
         /// </summary>
         internal static string GetSetting(string name)
         {
-            using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\Automation Machine"))
+            using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(SettingsKey))
             {
                 return (string)key?.GetValue(name);
             }
@@ -131,12 +133,13 @@ namespace AMClient
 
         private static AutomationMachine.Data.Environment Cache => new DataReader(CachePath, new Guid(Registry.GetAMEnvironment())).Environment;
 
-        public static void EnableAMMaintenance() => Microsoft.Win32.Registry.SetValue(Registry.SettingsKey, "Maintenance", 1);
+        public static void EnableAMMaintenance() => Microsoft.Win32.Registry.SetValue(Registry.SettingsPath, "Maintenance", 1);
 
         public static void InvokeAMPackagePlugin(string id, string pluginID)
         {
-            var status = Cache.Packages.Any(p => p.Id == new Guid(id)) ? "Completed" : "Error";
-            Microsoft.Win32.Registry.SetValue($@"{Registry.SettingsKey}\Tracking\{new Guid(id)}\{new Guid(pluginID)}", "Status", status);
+            var package = new Guid(id);
+            var status = Cache.Packages.Any(p => p.Id == package) ? "Completed" : "Error";
+            Microsoft.Win32.Registry.SetValue($@"{Registry.SettingsPath}\Tracking\{package}\{new Guid(pluginID)}", "Status", status);
         }
 
         public static Collection GetAMCollection(bool current) => Cache.Collections.FirstOrDefault(c => c.Id == new Guid(Registry.GetSetting("Collection")));
@@ -144,9 +147,10 @@ namespace AMClient
         public static string UpdateAMCache()
         {
             var file = Registry.GetAMEnvironment() + ".xml";
-            Directory.CreateDirectory(CachePath);
-            File.Copy(Path.Combine(Registry.GetSetting("DataPath"), file), Path.Combine(CachePath, file), true);
-            return $"Copied {file} to {CachePath}";
+            var cachePath = CachePath;
+            Directory.CreateDirectory(cachePath);
+            File.Copy(Path.Combine(Registry.GetSetting("DataPath"), file), Path.Combine(cachePath, file), true);
+            return $"Copied {file} to {cachePath}";
         }
     }
 
