@@ -36,7 +36,7 @@ namespace AppStoreService
                 string invokePlugin = $@"-command Import-Module AMClient; Enable-AMMaintenance; $AMDataManager.RebootPreference = 'Ask';Invoke-AMPackagePlugin -id '{packageId}' -pluginID '{pluginId}'";
                 string oAutomationLocation = AutomationMachine.Data.Environment.ExpandEnvironmentVariables(@"%windir%\system32\windowspowershell\v1.0\powershell.exe");
 
-                Process p = new Process
+                using Process p = new Process
                 {
                     StartInfo = {
                         UseShellExecute = false,
@@ -122,9 +122,9 @@ namespace AppStoreService
 
                     return new PluginInvocationResult(ps, "");
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-                    throw new Exception($"Adding user to the package's primary group failed.");
+                    throw new Exception($"Adding user to the package's primary group failed. {ex.Message}", ex);
                 }
             }
             catch (Exception e)
@@ -216,7 +216,7 @@ namespace AppStoreService
             using (var ps = System.Management.Automation.PowerShell.Create())
             {
                 var iss = System.Management.Automation.Runspaces.InitialSessionState.CreateDefault();
-                var runspace = System.Management.Automation.Runspaces.RunspaceFactory.CreateRunspace(new AutomationMachine.PowerShellHost.AMPSHost(), iss);
+                using var runspace = System.Management.Automation.Runspaces.RunspaceFactory.CreateRunspace(new AutomationMachine.PowerShellHost.AMPSHost(), iss);
                 runspace.Open();
                 runspace.CreatePipeline();
                 ps.Runspace = runspace;
@@ -251,7 +251,7 @@ namespace AppStoreService
                 var iss = System.Management.Automation.Runspaces.InitialSessionState.CreateDefault();
                 iss.AuthorizationManager = new System.Management.Automation.AuthorizationManager("AMPowerShellAppStoreService");
                 iss.ImportPSModule(new string[]{"AMClient"});
-                var runspace = System.Management.Automation.Runspaces.RunspaceFactory.CreateRunspace(new AutomationMachine.PowerShellHost.AMPSHost(), iss);
+                using var runspace = System.Management.Automation.Runspaces.RunspaceFactory.CreateRunspace(new AutomationMachine.PowerShellHost.AMPSHost(), iss);
                 runspace.Open();
                 runspace.CreatePipeline();
                 ps.Runspace = runspace;
@@ -332,13 +332,13 @@ namespace AppStoreService
         /// <param name="errorMessage"></param>
         private void WriteErrorToRegistry(Guid packageId, Guid pluginId, string errorMessage)
         {
-            var reg = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(RegistryKeyTracking, true);
+            using var reg = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(RegistryKeyTracking, true);
             if (reg == null)
             {
                 return;
             }
 
-            reg.CreateSubKey(packageId.ToString());
+            reg.CreateSubKey(packageId.ToString())?.Dispose();
             using (var pkgIdReg = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(RegistryKeyTracking + @"\" + packageId.ToString(), true))
             {
                 if (pkgIdReg != null)
@@ -347,7 +347,7 @@ namespace AppStoreService
                     {
                         if (pluIdReg == null)
                         {
-                            pkgIdReg.CreateSubKey(pluginId.ToString());
+                            pkgIdReg.CreateSubKey(pluginId.ToString())?.Dispose();
                         }
                     }
 

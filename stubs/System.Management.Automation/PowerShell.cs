@@ -141,7 +141,7 @@ namespace System.Management.Automation.Runspaces
     /// <summary>
     /// Holds the loaded modules and runs statements against them
     /// </summary>
-    public class Runspace
+    public class Runspace : IDisposable
     {
         private const BindingFlags PublicStatic = BindingFlags.Public | BindingFlags.Static | BindingFlags.IgnoreCase;
 
@@ -159,6 +159,8 @@ namespace System.Management.Automation.Runspaces
         public void CreatePipeline()
         {
         }
+
+        public void Dispose() => modules.Clear();
 
         internal object Run(string statement)
         {
