@@ -11,9 +11,9 @@ namespace AppStoreService
     /// </summary>
     public class WcfService : IWcfService
     {
-        private const string SSource = "AppStore Service";
+        private const string EventSourceName = "AppStore Service";
 
-        private const string sLog = "AM";
+        private const string EventLogName = "AM";
 
         private const string RegistryKeyTracking = @"Software\Automation Machine\Tracking";
         private const string RegistryValueServiceError = "ServiceError";
@@ -34,7 +34,7 @@ namespace AppStoreService
                 ResetServiceErrorRegistry(packageId, pluginId);
 
                 string invokePlugin = $@"-command Import-Module AMClient; Enable-AMMaintenance; $AMDataManager.RebootPreference = 'Ask';Invoke-AMPackagePlugin -id '{packageId}' -pluginID '{pluginId}'";
-                string oAutomationLocation = AutomationMachine.Data.Environment.ExpandEnvironmentVariables(@"%windir%\system32\windowspowershell\v1.0\powershell.exe");
+                string powerShellPath = AutomationMachine.Data.Environment.ExpandEnvironmentVariables(@"%windir%\system32\windowspowershell\v1.0\powershell.exe");
 
                 using Process p = new Process
                 {
@@ -42,7 +42,7 @@ namespace AppStoreService
                         UseShellExecute = false,
                         RedirectStandardOutput = false,
                         Arguments = invokePlugin,
-                        FileName = oAutomationLocation
+                        FileName = powerShellPath
                     },
                     EnableRaisingEvents = true
                 };
@@ -70,12 +70,12 @@ namespace AppStoreService
                 }
 
                 var securityPluginId = Guid.Parse("896667bf-44d2-4d4d-aeb3-4ece60dfe264");
-                Enum.TryParse(registryStatus, true, out PluginStatus ps);
+                Enum.TryParse(registryStatus, true, out PluginStatus pluginStatus);
 
                 //return if not Security Plugin
                 if (pluginId != securityPluginId)
                 {
-                    return new PluginInvocationResult(ps, "");
+                    return new PluginInvocationResult(pluginStatus, "");
                 }
 
                 //From this point forward REGARDLESS of the status of the Security plugin -- always add the user to the primary group
@@ -120,7 +120,7 @@ namespace AppStoreService
                     }
 
 
-                    return new PluginInvocationResult(ps, "");
+                    return new PluginInvocationResult(pluginStatus, "");
                 }
                 catch (Exception ex)
                 {
@@ -295,20 +295,20 @@ namespace AppStoreService
         /// <summary>
         /// Logs messages to the event log
         /// </summary>
-        /// <param name="sEvent">message string to log</param>
+        /// <param name="message">message string to log</param>
         /// <param name="eventLogEntryType">appropriate event log entry type for this message</param>
-        public static void LogEvent(string sEvent, EventLogEntryType eventLogEntryType)
+        public static void LogEvent(string message, EventLogEntryType eventLogEntryType)
         {
-            if (!EventLog.SourceExists(SSource))
+            if (!EventLog.SourceExists(EventSourceName))
             {
-                EventLog.CreateEventSource(SSource, sLog);
+                EventLog.CreateEventSource(EventSourceName, EventLogName);
             }
 
-            EventLog.WriteEntry(SSource, sEvent, eventLogEntryType);
+            EventLog.WriteEntry(EventSourceName, message, eventLogEntryType);
 
             if (Environment.GetCommandLineArgs().Any(arg => arg == "-console"))
             {
-                Console.WriteLine(sEvent);
+                Console.WriteLine(message);
             }
         }
 
@@ -343,9 +343,9 @@ namespace AppStoreService
             {
                 if (pkgIdReg != null)
                 {
-                    using (var pluIdReg = pkgIdReg.OpenSubKey(pluginId.ToString(), true))
+                    using (var pluginIdReg = pkgIdReg.OpenSubKey(pluginId.ToString(), true))
                     {
-                        if (pluIdReg == null)
+                        if (pluginIdReg == null)
                         {
                             pkgIdReg.CreateSubKey(pluginId.ToString())?.Dispose();
                         }
