@@ -221,7 +221,7 @@ namespace AppStoreService
                 runspace.CreatePipeline();
                 ps.Runspace = runspace;
 
-                ps.AddScript(string.Format("Import-Module AMClient;Get-AMCollection -Current"));
+                ps.AddScript("Import-Module AMClient;Get-AMCollection -Current");
                 var resultList = ps.Invoke();
 
                 var sb = new System.Text.StringBuilder();
@@ -255,9 +255,9 @@ namespace AppStoreService
                 runspace.Open();
                 runspace.CreatePipeline();
                 ps.Runspace = runspace;
-                ps.AddScript(string.Format("Update-AMCache"));
+                ps.AddScript("Update-AMCache");
                 
-                LogEvent(string.Format("Updating amcache"), System.Diagnostics.EventLogEntryType.Information);
+                LogEvent("Updating amcache", System.Diagnostics.EventLogEntryType.Information);
                 
                 var resultList = ps.Invoke();
 
@@ -287,7 +287,7 @@ namespace AppStoreService
                 }
                 else 
                 {
-                    LogEvent(string.Format("Updating finished"), System.Diagnostics.EventLogEntryType.Information);
+                    LogEvent("Updating finished", System.Diagnostics.EventLogEntryType.Information);
                 }
             }
             return true;
@@ -319,8 +319,7 @@ namespace AppStoreService
         /// <returns></returns>
         public string TestFunction(string testMsg)
         {
-            string result = "your message is " + testMsg;
-            return result;
+            return "your message is " + testMsg;
         }
 
         /// <summary>
