@@ -138,7 +138,7 @@ namespace AppStoreService
         private static string GetPackagePrimaryGroupScope()
         {
             var instance = AutomationMachine.Data.Registry.GetAMEnvironment();
-            var dataStore = new AutomationMachine.Data.DataReader(System.IO.Path.Combine(AutomationMachine.Data.Registry.GetLocalPath(), @"Cache\CurrentCache"), new Guid(instance));
+            var dataStore = new AutomationMachine.Data.DataReader(Path.Combine(AutomationMachine.Data.Registry.GetLocalPath(), @"Cache\CurrentCache"), new Guid(instance));
             var currentCollection = GetCurrentCollection();
 
             var scope = dataStore.Environment.GetVariable(new Guid("00000000-0000-0000-0000-000000000019"),
@@ -237,7 +237,7 @@ namespace AppStoreService
 
                 if (sb.Length > 0)
                 {
-                    LogEvent(sb.ToString(), System.Diagnostics.EventLogEntryType.Error);
+                    LogEvent(sb.ToString(), EventLogEntryType.Error);
                 }
             }
             return null;
@@ -257,22 +257,22 @@ namespace AppStoreService
                 ps.Runspace = runspace;
                 ps.AddScript("Update-AMCache");
                 
-                LogEvent("Updating amcache", System.Diagnostics.EventLogEntryType.Information);
+                LogEvent("Updating amcache", EventLogEntryType.Information);
                 
                 var resultList = ps.Invoke();
 
                 ps.Streams.Progress.ToList().ForEach(msg =>
                 {
-                    LogEvent(msg.ToString(), System.Diagnostics.EventLogEntryType.Information);
+                    LogEvent(msg.ToString(), EventLogEntryType.Information);
                 });
                 ps.Streams.Debug.ToList().ForEach(msg =>
                 {
-                    LogEvent(msg.ToString(), System.Diagnostics.EventLogEntryType.Information);
+                    LogEvent(msg.ToString(), EventLogEntryType.Information);
                 });
                 var pso = resultList.FirstOrDefault();
                 if (pso != null)
                 {
-                    LogEvent(pso.ToString(), System.Diagnostics.EventLogEntryType.Information);
+                    LogEvent(pso.ToString(), EventLogEntryType.Information);
                 }
                 var sb = new System.Text.StringBuilder();
                 //Process script errors
@@ -282,12 +282,12 @@ namespace AppStoreService
                 });
                 if (sb.Length > 0)
                 {
-                    LogEvent(sb.ToString(), System.Diagnostics.EventLogEntryType.Error);
+                    LogEvent(sb.ToString(), EventLogEntryType.Error);
                     return false;
                 }
                 else 
                 {
-                    LogEvent("Updating finished", System.Diagnostics.EventLogEntryType.Information);
+                    LogEvent("Updating finished", EventLogEntryType.Information);
                 }
             }
             return true;
